@@ -240,6 +240,13 @@ namespace MediaCenter.KIP
 
 namespace MediaCenter.KIP.IWshRuntimeLibrary {
 /// <summary>
+/// The WSH shell object's coclass; CreateShortcut activates it through Helper.CoCreateInstance.
+/// </summary>
+[ComImport, Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8")]
+internal class WshShellClass {
+}
+
+/// <summary>
 /// For a dual interface imported this way, the runtime calls members in the order they are
 /// declared. That order and the DispIds must match the WSH type library.
 /// </summary>

@@ -53,6 +53,24 @@ namespace KIPCommon
 		}
 		#endregion
 
+		#region PIN
+		static private string m_sPIN;
+		public static string PIN
+		{
+			get
+			{
+				if (m_sPIN == null || m_sPIN == string.Empty)
+				{
+					using (RegistryKey rKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\KeepItPrivate\\Settings", false))
+					{
+						m_sPIN = (string) rKey.GetValue("PIN");
+					}
+				}
+				return m_sPIN;
+			}
+		}
+		#endregion
+
         #region BaseDirectory
 
         static private string m_sBasePath;
@@ -89,6 +107,8 @@ namespace KIPCommon
 			m_sfolders = null;
 
 			m_sServer = null;
+
+			m_sPIN = null;
 		}
 
 		public static System.Collections.Specialized.StringCollection Folders
