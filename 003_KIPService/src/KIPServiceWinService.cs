@@ -54,7 +54,7 @@ namespace KIPService
 					}
 				}
 
-				int index = WaitHandle.WaitAny((WaitHandle[])handles.ToArray(typeof(WaitHandle)), exited ? 1000 : Timeout.Infinite, false);
+				int index = WaitHandle.WaitAny((WaitHandle[])handles.ToArray(typeof(WaitHandle)), exited ? 1000 : Timeout.Infinite);
 				if (index == 0)
 				{
 					break;
