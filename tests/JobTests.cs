@@ -135,6 +135,17 @@ namespace KIP.Tests
 		}
 
 		[Fact]
+		public void ServiceIsNotSafeForScriptingByUntrustedCallers()
+		{
+			Guid iid = new Guid("00020400-0000-0000-C000-000000000046"); // IDispatch
+			int supported, enabled;
+			new Service().GetInterfaceSafetyOptions(ref iid, out supported, out enabled);
+			Assert.Equal(0, enabled & (int)ObjectSafetyFlags.INTERFACESAFE_FOR_UNTRUSTED_CALLER);
+			Assert.Throws<System.Runtime.InteropServices.COMException>(() => new Service().SetInterfaceSafetyOptions(ref iid,
+				(int)ObjectSafetyFlags.INTERFACESAFE_FOR_UNTRUSTED_CALLER, (int)ObjectSafetyFlags.INTERFACESAFE_FOR_UNTRUSTED_CALLER));
+		}
+
+		[Fact]
 		public void AddInInstallerRegistersAndUnregistersTheEntryPoints()
 		{
 			string windir = Path.Combine(Path.GetTempPath(), "kip-windir");

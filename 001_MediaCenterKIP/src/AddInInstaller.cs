@@ -125,8 +125,9 @@ namespace MediaCenter.KIP
         // can load it from the install folder.
         rs.RegisterAssembly( typeof( KIPCommon.Service ).Assembly, AssemblyRegistrationFlags.SetCodeBase );
       }
-      catch( Exception )
+      catch( Exception ex )
       {
+        throw new InstallException( ex.Message, ex );
       }
     }
 
@@ -148,8 +149,9 @@ namespace MediaCenter.KIP
         RegistrationServices rs = new RegistrationServices();
         rs.UnregisterAssembly( typeof( KIPCommon.Service ).Assembly );
       }
-      catch( Exception )
+      catch( Exception ex )
       {
+        throw new InstallException( ex.Message, ex );
       }
     }
     #endregion

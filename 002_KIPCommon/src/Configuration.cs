@@ -19,7 +19,7 @@ namespace KIPCommon
 				{
 					using (RegistryKey rKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\KeepItPrivate\\Settings", false))
 					{
-						m_sServer = (string) rKey.GetValue("Server");
+						m_sServer = rKey == null ? null : (string) rKey.GetValue("Server");
 						if (m_sServer == null || m_sServer == string.Empty)
 						{
 							m_sServer = System.Environment.MachineName;
@@ -41,7 +41,7 @@ namespace KIPCommon
 				{
 					using (RegistryKey rKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\KeepItPrivate\\Settings", false))
 					{
-						m_sPort = (int) rKey.GetValue("Port", 0);
+						m_sPort = rKey == null ? 0 : (int) rKey.GetValue("Port", 0);
 						if (m_sPort == 0)
 						{
 							m_sPort = 4811; // default port
@@ -63,7 +63,7 @@ namespace KIPCommon
 				{
 					using (RegistryKey rKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\KeepItPrivate\\Settings", false))
 					{
-						m_sPIN = (string) rKey.GetValue("PIN");
+						m_sPIN = rKey == null ? null : (string) rKey.GetValue("PIN");
 					}
 				}
 				return m_sPIN;

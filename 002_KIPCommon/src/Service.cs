@@ -68,11 +68,16 @@ namespace KIPCommon
         #region IObjectSafety
 		public void GetInterfaceSafetyOptions(ref Guid riid, out int supportedOptions, out int enabledOptions)
 		{
-			supportedOptions = enabledOptions = (int)ObjectSafetyFlags.SafeForScripting;
+			// The object sends PINs and gets folders opened, so it is not safe for untrusted callers or data.
+			supportedOptions = enabledOptions = 0;
 		}
 
 		public void SetInterfaceSafetyOptions(ref Guid riid, int optionSetMask, int enabledOptions) 
 		{
+			if (optionSetMask != 0)
+			{
+				throw new System.Runtime.InteropServices.COMException("Safety options are not supported.", unchecked((int)0x80004005)); // E_FAIL
+			}
 		}
 		#endregion
 
@@ -298,7 +303,7 @@ namespace KIPCommon
 
                 return new System.Security.Principal.WindowsIdentity(tokenhandle);
             }
-            catch { tokenhandle = IntPtr.Zero; }
+            catch { }
             finally
             {
                 NativeMethods.CloseHandle(tokenhandle);
