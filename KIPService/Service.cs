@@ -252,7 +252,7 @@ namespace KIPService
 				}                                    
 			}                                    
 
-            return Module1.SetDACL(GetUserNameForProcess(processId), szFolder, behavior);
+            return FolderSecurity.SetDACL(GetUserNameForProcess(processId), szFolder, behavior);
 		}
 
 		/// <summary>
@@ -304,11 +304,11 @@ namespace KIPService
 
                     if (behavior == SetDACLBehavior.GrantAccess)
                     {
-                        Module1.UnHideFolder(szFolder, true);
+                        FolderSecurity.UnHideFolder(szFolder, true);
                     }
                     else if (behavior == SetDACLBehavior.AllowAccessToAll || ((behavior == SetDACLBehavior.DenyAccess) && (m_Connections.Count <= 1)))
                     {
-                        Module1.UnHideFolder(szFolder, false);
+                        FolderSecurity.UnHideFolder(szFolder, false);
                     }
 				}
 			}
