@@ -17,7 +17,7 @@ namespace KIPCommon
 
 	#region IObjectSafety
 	[Guid("CB5BDC81-93C1-11cf-8F20-00805F2CD064")]
-	[InterfaceType(@System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIUnknown)]
+	[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 	[ComVisible(true)]
 	[ComImport]
 	public interface IObjectSafety

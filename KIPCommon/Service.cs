@@ -196,11 +196,11 @@ namespace KIPCommon
                     throw new ArgumentException("Invalid PIN length in request message.", "bytes");
                 }
 
-                _PIN = System.Text.Encoding.ASCII.GetString(bytes, 1, (int)dwPin);
+                _PIN = System.Text.Encoding.ASCII.GetString(bytes, 1, dwPin);
 
                 byte[] byPID = new byte[bytes.Length - (PINSIZE * 2)];
                 Array.Copy(bytes, (PINSIZE * 2), byPID, 0, byPID.Length);
-                _PID = (int)ConvertByteArrayToInt(byPID);
+                _PID = ConvertByteArrayToInt(byPID);
             }
 
             public byte[] ToByteArray()

@@ -31,8 +31,7 @@ class ProcessWaitHandle : WaitHandle
 	public ProcessWaitHandle(int processID, Process process)
 	{
 		this.processID = processID;
-		IntPtr h = process.Handle;
-		Handle = h;
+		Handle = process.Handle;
 	}
 	private int processID;
 }
@@ -67,8 +66,7 @@ namespace KIPService
         /// </summary>
         public WaitHandle GetWaitHandle()
         {
-            IAsyncResult ar = base.Server.BeginAccept(null, null);
-            return ar.AsyncWaitHandle;
+            return base.Server.BeginAccept(null, null).AsyncWaitHandle;
         }
 	}
 
