@@ -190,13 +190,13 @@ namespace KIPCommon
                     throw new ArgumentException("Invalid request message length.", "bytes");
                 }
 
-                byte dwPin = bytes[0];
-                if (dwPin > (PINSIZE * 2) - 1)
+                byte pinLength = bytes[0];
+                if (pinLength > (PINSIZE * 2) - 1)
                 {
                     throw new ArgumentException("Invalid PIN length in request message.", "bytes");
                 }
 
-                _PIN = System.Text.Encoding.ASCII.GetString(bytes, 1, dwPin);
+                _PIN = System.Text.Encoding.ASCII.GetString(bytes, 1, pinLength);
 
                 byte[] byPID = new byte[bytes.Length - (PINSIZE * 2)];
                 Array.Copy(bytes, (PINSIZE * 2), byPID, 0, byPID.Length);

@@ -100,18 +100,18 @@ namespace KIPService
 		{
 			// The flag becomes true only when InitializeComponent succeeds; on an exception the
 			// base component is disposed before the exception propagates.
-			bool disposing = false;
+			bool initialized = false;
 
 			try
 			{
 				// This call is required by the Windows.Forms Designer.
 				InitializeComponent();
 
-				disposing = true;
+				initialized = true;
 			}
 			finally
 			{
-				if( !disposing )
+				if( !initialized )
 				{
 					base.Dispose( true );
 				}
@@ -354,18 +354,18 @@ namespace KIPService
 
         public ProjectInstaller()
         {
-			bool disposing = false;
+			bool initialized = false;
 
 			try
 			{
 				// This call is required by the Windows.Forms Designer.
 				InitializeComponent();
 
-				disposing = true;
+				initialized = true;
 			}
 			finally
 			{
-				if( !disposing )
+				if( !initialized )
 				{
 					base.Dispose( true );
 				}
@@ -435,18 +435,18 @@ namespace KIPService
 
 		public ServiceInstaller()
 		{
-			bool disposing = false;
+			bool initialized = false;
 
 			try
 			{
 				// This call is required by the Windows.Forms Designer.
 				InitializeComponent();
 
-				disposing = true;
+				initialized = true;
 			}
 			finally
 			{
-				if( !disposing )
+				if( !initialized )
 				{
 					base.Dispose( true );
 				}
